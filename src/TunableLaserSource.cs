@@ -795,6 +795,8 @@ namespace TORRANIA
                 TXDATA[1] = 1;//调谐模式
                 CH1Mode = true;
             }
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x121A, TXDATA, 2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Ts = true;
         }
         /// <summary>
         /// CH2模式设置
@@ -815,6 +817,8 @@ namespace TORRANIA
                 TXDATA[1] = 1;//调谐模式
                 CH2Mode = true;
             }
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x121A, TXDATA, 2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Ts = true;
         }
         #endregion
 
@@ -906,10 +910,11 @@ namespace TORRANIA
                 {
                     // Checked on every pass. The channel count must be a whole number 0–100 and
                     // both powers whole numbers 0–20. Text that is not an integer makes
-                    // Convert.ToInt32 throw FormatException. After the flag is cleared here, the
-                    // switch below still runs once in the same pass.
+                    // Convert.ToInt32 throw FormatException. The loop is left at once, so nothing
+                    // is sent.
                     MessageShow("设置内容错误，请检查输入!");
                     isRunSetParameterThread = false;
+                    break;
                 }
                 //读写异常判断
                 if (rwFail > 5)
@@ -918,6 +923,7 @@ namespace TORRANIA
                     // run stops after the sixth miss in a row.
                     MessageShow("WriteFail!");
                     isRunSetParameterThread = false;
+                    break;
                 }
 
                 switch (step)
