@@ -275,7 +275,7 @@ namespace TORRANIA
                 Thread.Sleep(10);
 
                 int size = sp.BytesToRead;
-                sp.Read(p.RxBytes, 0, size);
+                size = sp.Read(p.RxBytes, 0, size);
                 for (int i = 0; i < size; i++)
                 {
                     int rx = Protcol_Parser_P(p.RxBytes[i], id);

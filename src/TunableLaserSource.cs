@@ -609,6 +609,7 @@ namespace TORRANIA
                     catch (Exception exception)
                     {
                         MessageShow(exception.Message);
+                        return;
                     }
                 }
                 
@@ -668,8 +669,8 @@ namespace TORRANIA
                 setParameter.ThreadState == ThreadState.Stopped ||
                 setParameter.ThreadState == ThreadState.Aborted)
             {
-                setParameter.Start();
                 isRunSetParameterThread = true;
+                setParameter.Start();
             }
         }
 
@@ -743,9 +744,8 @@ namespace TORRANIA
             byte[] TXDATA = new byte[2];
             TXDATA[0] = 0x01;//波道
             // Toggles from the last reported state. "开启" sends off; anything else, including a row
-            // with no state yet, sends on. InfoData is empty while disconnected, so indexing it
-            // throws.
-            if (InfoData[0].LaserState == "开启")
+            // with no state yet or no row while disconnected, sends on.
+            if (InfoData.Count > 0 && InfoData[0].LaserState == "开启")
             {
                 TXDATA[1] = 0;//关闭
             }
@@ -765,7 +765,7 @@ namespace TORRANIA
             byte[] TXDATA = new byte[2];
             TXDATA[0] = 0x02;//波道
             // With a single module the second row is missing, so module 0's state decides.
-            if (InfoData[InfoData.Count > 1 ? 1 : 0].LaserState == "开启")
+            if (InfoData.Count > 0 && InfoData[InfoData.Count > 1 ? 1 : 0].LaserState == "开启")
             {
                 TXDATA[1] = 0;//关闭
             }
@@ -903,15 +903,14 @@ namespace TORRANIA
                     MaxPowerText == null ||
                     Convert.ToInt32(MaxNumberText) > 100 ||
                     Convert.ToInt32(MaxNumberText) < 0 ||
-                    Convert.ToInt32(MinPowerText) > 20 ||
-                     Convert.ToInt32(MinPowerText) < 0 ||
-                    Convert.ToInt32(MaxPowerText) > 20 ||
-                     Convert.ToInt32(MaxPowerText) < 0)
+                    Convert.ToSingle(MinPowerText) > 20 ||
+                     Convert.ToSingle(MinPowerText) < 0 ||
+                    Convert.ToSingle(MaxPowerText) > 20 ||
+                     Convert.ToSingle(MaxPowerText) < 0)
                 {
                     // Checked on every pass. The channel count must be a whole number 0–100 and
-                    // both powers whole numbers 0–20. Text that is not an integer makes
-                    // Convert.ToInt32 throw FormatException. The loop is left at once, so nothing
-                    // is sent.
+                    // both powers numbers 0–20, such as "12.5". Text that is not a number makes
+                    // Convert throw FormatException. The loop is left at once, so nothing is sent.
                     MessageShow("设置内容错误，请检查输入!");
                     isRunSetParameterThread = false;
                     break;
