@@ -341,9 +341,9 @@ namespace TORRANIA
             }
             SerialPortHelper.DTimer.IsEnabled = true;
 
-            // Sends the same 0x1210 settings read as step 12 of RunSetParameter, so the new rows
+            // Sends the same GetSetInformation read as step 12 of RunSetParameter, so the new rows
             // get their channel-plan columns from SpHelper_InformationReceived.
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1210);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.GetSetInformation);
             spHelper.PortData1.Ts = true;
         }
 
@@ -620,7 +620,7 @@ namespace TORRANIA
                     // IsLink is set only by SpHelper_ConnectReceived. If that has not happened by
                     // the end of the 200 ms sleep, the port is closed and the button stays on 连接.
                     // The sleep blocks the UI thread for that time.
-                    spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x01AA);
+                    spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.GetModuleInfomation);
                     spHelper.SerialPortWrite(spHelper.Sp1, spHelper.PortData1.TxBytes, spHelper.PortData1.Gcnt);
                     Thread.Sleep(200);
                     if (!portState.IsLink)
@@ -685,7 +685,7 @@ namespace TORRANIA
             byte[] TXDATA = new byte[2];
             TXDATA[0] = 0x01;//波道
             TXDATA[1] = Convert.ToByte(CH1Number);//波道值
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1214,TXDATA,2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetNumber,TXDATA,2, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
 
@@ -703,7 +703,7 @@ namespace TORRANIA
             // separator, and values beyond ±327.67 dBm overflow Int16 and throw.
             byte[] TXDATAPower = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(CH1Dbm) * 100));
             Array.Copy(TXDATAPower, 0, TXDATA, 2, 2);
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1216, TXDATA, 4, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetPower, TXDATA, 4, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
 
@@ -716,7 +716,7 @@ namespace TORRANIA
             byte[] TXDATA = new byte[2];
             TXDATA[0] = 0x02;//波道
             TXDATA[1] = Convert.ToByte(CH2Number);//波道值
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1214, TXDATA, 2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetNumber, TXDATA, 2, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
 
@@ -731,7 +731,7 @@ namespace TORRANIA
 
             byte[] TXDATAPower = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(CH2Dbm) * 100));
             Array.Copy(TXDATAPower, 0, TXDATA, 2, 2);
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1216, TXDATA, 4, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetPower, TXDATA, 4, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
 
@@ -753,7 +753,7 @@ namespace TORRANIA
             {
                 TXDATA[1] = 1;//开启
             }
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1218, TXDATA, 2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.LaserOnOff, TXDATA, 2, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
         /// <summary>
@@ -773,7 +773,7 @@ namespace TORRANIA
             {
                 TXDATA[1] = 1;//开启
             }
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1218, TXDATA, 2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.LaserOnOff, TXDATA, 2, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
         /// <summary>
@@ -795,7 +795,7 @@ namespace TORRANIA
                 TXDATA[1] = 1;//调谐模式
                 CH1Mode = true;
             }
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x121A, TXDATA, 2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetMode, TXDATA, 2, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
         /// <summary>
@@ -817,7 +817,7 @@ namespace TORRANIA
                 TXDATA[1] = 1;//调谐模式
                 CH2Mode = true;
             }
-            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x121A, TXDATA, 2, PowerMeterProtocol.ID);
+            spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetMode, TXDATA, 2, PowerMeterProtocol.ID);
             spHelper.PortData1.Ts = true;
         }
         #endregion
@@ -932,7 +932,7 @@ namespace TORRANIA
                         TXDATA[1] = Convert.ToByte(MaxNumberText);//波道值
                         // Byte 1 holds the channel count, already limited to 0–100 by the check
                         // above.
-                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x12F0, TXDATA, 2, PowerMeterProtocol.ID);
+                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetMaxNumber, TXDATA, 2, PowerMeterProtocol.ID);
                         spHelper.PortData1.Ts = true;
                         step++;
                         break;
@@ -956,7 +956,7 @@ namespace TORRANIA
                         // "191.3" → 191300.
                         byte[] TXDATARate = BitConverter.GetBytes(tempRate);
                         Array.Copy(TXDATARate, 0, TXDATA, 1, 4);
-                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x12F2, TXDATA, 5, PowerMeterProtocol.ID);
+                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetStartRate, TXDATA, 5, PowerMeterProtocol.ID);
                         spHelper.PortData1.Ts = true;
                         step++;
                         break;
@@ -978,7 +978,7 @@ namespace TORRANIA
                         // Spacing and speed go out as Int16 in bytes 2–3 of a 4-byte payload. Text
                         // with a fraction or a value above 32767 throws.
                         Array.Copy(TXDATASpacing, 0, TXDATA, 2, 2);
-                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x12F4, TXDATA, 4, PowerMeterProtocol.ID);
+                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetChannelSpacing, TXDATA, 4, PowerMeterProtocol.ID);
                         spHelper.PortData1.Ts = true;
                         step++;
                         break;
@@ -998,7 +998,7 @@ namespace TORRANIA
                         /***********设置调谐速度*************/
                         byte[] TXDATASpeed = BitConverter.GetBytes(Convert.ToInt16(ConversionSpeedText));
                         Array.Copy(TXDATASpeed, 0, TXDATA, 2, 2);
-                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x12F6, TXDATA, 4, PowerMeterProtocol.ID);
+                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetConversionSpeed, TXDATA, 4, PowerMeterProtocol.ID);
                         spHelper.PortData1.Ts = true;
                         step++;
                         break;
@@ -1019,7 +1019,7 @@ namespace TORRANIA
                         byte[] TXDATAMinPwr = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(MinPowerText) * 100));
                         // Powers are sent as Int16 hundredths of a dBm: "12.5" → 1250.
                         Array.Copy(TXDATAMinPwr, 0, TXDATA, 2, 2);
-                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x12F8, TXDATA, 4, PowerMeterProtocol.ID);
+                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetMinPower, TXDATA, 4, PowerMeterProtocol.ID);
                         spHelper.PortData1.Ts = true;
                         step++;
                         break;
@@ -1039,7 +1039,7 @@ namespace TORRANIA
                         /***********设置设置最大功率*************/
                         byte[] TXDATAMaxPwr = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(MaxPowerText) * 100));
                         Array.Copy(TXDATAMaxPwr, 0, TXDATA, 2, 2);
-                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x12FA, TXDATA, 4, PowerMeterProtocol.ID);
+                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.SetMaxPower, TXDATA, 4, PowerMeterProtocol.ID);
                         spHelper.PortData1.Ts = true;
                         step++;
                         break;
@@ -1060,7 +1060,7 @@ namespace TORRANIA
                         System.Threading.Thread.Sleep(1000);
                         // Settings are read back one second after the last ack, and step 13 then
                         // waits for SpHelper_InformationReceived.
-                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, 0x1210);
+                        spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.GetSetInformation);
                         spHelper.PortData1.Ts = true;
                         step++;
                         break;

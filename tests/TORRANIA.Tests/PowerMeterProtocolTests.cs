@@ -23,7 +23,7 @@ namespace TORRANIA.Tests
             for (int call = 0; call < 2; call++)
             {
                 byte[] tx = new byte[255];
-                Assert.Equal(7, protocol.Protocol_wr(tx, 0x01AA));
+                Assert.Equal(7, protocol.Protocol_wr(tx, PowerMeterProtocol.GetModuleInfomation));
                 Assert.Equal(expected, tx[..7]);
             }
         }
