@@ -192,8 +192,7 @@ namespace TORRANIA
                     if (pp == Protcol_Parser.T_SUCCESS)
                     {
                         pp = Protcol_Parser.T_Check_SOP;
-                        int i = (int)((P_Cmd[0] << 8) + P_Cmd[1]);
-                        return i;
+                        return (P_Cmd[0] << 8) + P_Cmd[1];
                     }
                     break;
                 default:

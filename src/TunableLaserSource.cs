@@ -306,16 +306,11 @@ namespace TORRANIA
             }
             for (int i = 0; i < moduleAmount; i++)
             {
-                byte[] softVer = new byte[1];
-                byte[] hardVer = new byte[1];
-                softVer[0] = data[3 + i * 4];
-                hardVer[0] = data[4 + i * 4];
-
                 // The version byte is read as two decimal digits: 0x21 prints as "21", parses to
                 // 21 and shows as "2.1". A byte whose hex form holds A–F makes Convert.ToInt32
                 // throw FormatException.
-                string strSoftVer = softVer[0].ToString("X2");
-                string strHardVer = hardVer[0].ToString("X2");
+                string strSoftVer = data[3 + i * 4].ToString("X2");
+                string strHardVer = data[4 + i * 4].ToString("X2");
 
                 int iSoftVer = Convert.ToInt32(strSoftVer);
                 int iHardVer = Convert.ToInt32(strHardVer);
@@ -1057,7 +1052,7 @@ namespace TORRANIA
                         break;
                     case 12:
                         /***********读取设置信息******************/
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                         // Settings are read back one second after the last ack, and step 13 then
                         // waits for SpHelper_InformationReceived.
                         spHelper.PortData1.Gcnt = powerMeterProtocol.Protocol_wr(spHelper.PortData1.TxBytes, PowerMeterProtocol.GetSetInformation);
