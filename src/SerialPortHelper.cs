@@ -50,7 +50,7 @@ namespace TORRANIA
         public static event Action<byte[]> SetModeReceived;
         public static event Action<byte[]> SetMaxNumberReceived;
         public static event Action<byte[]> SetStartRateReceived;
-        public static event Action<byte[]> SetGapReceived;
+        public static event Action<byte[]> SetChannelSpacingReceived;
         public static event Action<byte[]> SetConversionSpeedReceived;
         public static event Action<byte[]> SetMinPowerReceived;
         public static event Action<byte[]> SetMaxPowerReceived;
@@ -146,7 +146,7 @@ namespace TORRANIA
                     received = SetStartRateReceived;
                     break;
                 case PowerMeterProtocol.SetChannelSpacing:
-                    received = SetGapReceived;
+                    received = SetChannelSpacingReceived;
                     break;
                 case PowerMeterProtocol.SetConversionSpeed:
                     received = SetConversionSpeedReceived;

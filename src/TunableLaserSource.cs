@@ -263,7 +263,7 @@ namespace TORRANIA
             SerialPortHelper.SetModeReceived += SpHelper_SetModeReceived;
             SerialPortHelper.SetMaxNumberReceived += SpHelper_SetMaxNumberReceived;
             SerialPortHelper.SetStartRateReceived += SpHelper_SetStartRateReceived;
-            SerialPortHelper.SetGapReceived += SpHelper_SetGapReceived;
+            SerialPortHelper.SetChannelSpacingReceived += SpHelper_SetChannelSpacingReceived;
             SerialPortHelper.SetConversionSpeedReceived += SpHelper_SetConversionSpeedReceived;
             SerialPortHelper.SetMinPowerReceived += SpHelper_SetMinPowerReceived;
             SerialPortHelper.SetMaxPowerReceived += SpHelper_SetMaxPowerReceived;
@@ -454,10 +454,10 @@ namespace TORRANIA
         }
 
         /// <summary>
-        /// 设置Channle Spacing回复接口
+        /// 设置Channel Spacing回复接口
         /// </summary>
         /// <param name="data"></param>
-        private void SpHelper_SetGapReceived(byte[] data)
+        private void SpHelper_SetChannelSpacingReceived(byte[] data)
         {
             setChannelSpacingOK = true;
         }
